@@ -200,8 +200,8 @@ namespace QuestLumen
             // Configure stereo keywords on the materials once headset stereo rendering is active
             if (!_stereoSynced && LumenShaderBank.IsHeadsetStereoActive)
             {
-                LumenShaderBank.ConfigureStereoKeywords(_beamMat, enableInstancing: true, reconfigure: false);
-                LumenShaderBank.ConfigureStereoKeywords(_contactShadowMat, enableInstancing: true, reconfigure: false);
+                LumenShaderBank.ConfigureStereoKeywords(_beamMat, stereo: true, procedural: false);
+                LumenShaderBank.ConfigureStereoKeywords(_contactShadowMat, stereo: true, procedural: false);
                 _stereoSynced = true;
             }
 

@@ -1091,7 +1091,7 @@ namespace QuestLumen
                 EnsureCaptureRenderTextures(photoW, photoH, photoW, photoH);
                 RenderSingleFrameInto(_rawCaptureRT, _gradedCaptureRT);
 
-                LumenMediaRecorder.RequestPhotoCapture(_gradedCaptureRT, photoW, photoH);
+                LumenMediaRecorder.RequestPhotoCapture(_gradedCaptureRT);
 
                 EnsurePreviewRenderTextures();
                 Graphics.Blit(_gradedCaptureRT, _gradedPreviewRT);
@@ -1126,7 +1126,7 @@ namespace QuestLumen
                     if (_pendingHighResPhoto)
                     {
                         _pendingHighResPhoto = false;
-                        LumenMediaRecorder.RequestPhotoCapture(_gradedCaptureRT, outW, outH);
+                        LumenMediaRecorder.RequestPhotoCapture(_gradedCaptureRT);
                     }
 
                     // While recording, the LCD shows the capture texture, so the preview pass

@@ -5,7 +5,7 @@ using UnityEngine.XR;
 
 namespace QuestLumen;
 
-public static class LumenShaderBank
+public static partial class LumenShaderBank
 {
     private static bool _loaded;
     private static bool _attempted;

@@ -10,16 +10,6 @@ using Camera = UnityEngine.Camera;
 namespace QuestLumen;
 
 /// <summary>
-/// Chosen from the Camera Mode menu and applied through LumenLckCamera.SetMode.
-/// </summary>
-public enum LckCameraMode
-{
-    Selfie,
-    FirstPerson,
-    ThirdPerson
-}
-
-/// <summary>
 /// Stored in the LckQuality preference; a change also refreshes the camera button visuals.
 /// </summary>
 public enum LckVideoQuality

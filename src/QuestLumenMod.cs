@@ -4,6 +4,9 @@ using BoneLib;
 using BoneLib.BoneMenu;
 using BoneLib.Notifications;
 
+[assembly: MelonInfo(typeof(QuestLumen.QuestLumenMod), QuestLumen.QuestLumenMod.ModName, QuestLumen.QuestLumenMod.ModVersion, QuestLumen.QuestLumenMod.ModAuthor)]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace QuestLumen;
 
 /// <summary>
