@@ -19,7 +19,8 @@ namespace UnityEngine
         private static int _nextId;
         private readonly int _instanceId;
 
-        public string name { get; set; } = "";
+        private string _name = "";
+        public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
 
         public Object() { _instanceId = System.Threading.Interlocked.Increment(ref _nextId); Live.Add(this); ById[_instanceId] = this; }
@@ -144,6 +145,7 @@ namespace UnityEngine
 
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public override string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
 
