@@ -154,7 +154,7 @@ namespace GameHost
 
         // ── Frames and audio ──────────────────────────────────────────────
 
-        /// <summary>Steps n frames: time, the mod's OnUpdate and OnLateUpdate, then one frame of game audio.</summary>
+        /// <summary>Steps n frames: time, the mod's OnUpdate and OnLateUpdate, the main camera's render, then one frame of game audio.</summary>
         public void Frames(int n, float dt)
         {
             for (int i = 0; i < n; i++)
@@ -163,6 +163,7 @@ namespace GameHost
                 KeepPistolInHand();
                 try { Mod.OnUpdate(); } catch (Exception ex) { MelonLogger.Error(ex.ToString()); }
                 try { Mod.OnLateUpdate(); } catch (Exception ex) { MelonLogger.Error(ex.ToString()); }
+                Camera.main?.Render();
                 MixAudio(dt);
             }
         }

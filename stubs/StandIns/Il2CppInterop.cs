@@ -16,6 +16,9 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public Il2CppObjectBase(IntPtr pointer) : this() { }
 
         protected void ClearPointer() => Pointer = IntPtr.Zero;
+
+        /// <summary>The wrapper as T when the object is one, else null.</summary>
+        public T TryCast<T>() where T : Il2CppObjectBase => this as T;
     }
 }
 

@@ -510,7 +510,7 @@ namespace UnityEngine.Rendering.Universal
         public void SetActive(bool active) => isActive = active;
     }
 
-    public abstract class ScriptableRenderer
+    public abstract class ScriptableRenderer : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
         public List<ScriptableRendererFeature> rendererFeatures { get; } = new();
     }
@@ -518,6 +518,13 @@ namespace UnityEngine.Rendering.Universal
     public sealed class UniversalRenderer : ScriptableRenderer
     {
         public IntermediateTextureMode intermediateTextureMode { get; set; } = IntermediateTextureMode.Auto;
+        /// <summary>The final blit's material; the renderer makes its own.</summary>
+        public Material m_BlitMaterial { get; set; } = new Material(Shader.Find("Hidden/Universal/CoreBlit"));
+    }
+
+    public static class UniversalRenderPipeline
+    {
+        public static UniversalRenderPipelineAsset asset => GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
     }
 
     public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing }
