@@ -97,6 +97,21 @@ public class ShadowsTests : HostTest
     }
 
     [Fact]
+    public void FlashlightCastsShadows_ProjectsAnEntityUnderTheHeadlamp_FromTheLamp()
+    {
+        LoadWithShadows("NPC & Prop 3D Shadows = true", "Flashlight Casts Shadows = true");
+        Run("set Tactical Light & Beam > Light Mount Mode = Headlamp", "look 27", "frames 5");
+        // The NPC, in the lamp's cone, is projected from a point at the head; the crate keeps the sun.
+        Vector4 light = ShadowLight(Copies("NpcBody", 'F')[0]);
+        Assert.Equal(1f, light.w);
+        Assert.True(Vector3.Distance(new Vector3(light.x, light.y, light.z), Host.HeadCamera.transform.position) < 0.2f);
+        Assert.Equal(0f, ShadowLight(Copies("Crate", 'F')[0]).w);
+
+        Run(Page + "Flashlight Casts Shadows = false", "frames 2");
+        Assert.Equal(0f, ShadowLight(Copies("NpcBody", 'F')[0]).w);
+    }
+
+    [Fact]
     public void ShadowDarkness_SetsTheStrengthOfEveryShadowMaterial()
     {
         LoadWithShadows();
