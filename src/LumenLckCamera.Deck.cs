@@ -84,12 +84,10 @@ namespace QuestLumen
                 RefreshButtonVisuals();
             });
 
-            Create3DText(_deckRoot, "FovCaption", new Vector3(0.127f, 0.055f, -0.0065f), 0.07f, new Vector2(0.08f, 0.012f), "FOV");
             AddTouchButton(_deckRoot, "FovMinus", "-", new Vector3(0.098f, 0.036f, -0.009f), new Vector3(0.024f, 0.024f, 0.006f), 0.14f, keyCol, () => AdjustFov(-5f));
             _fovValueTmp = Create3DText(_deckRoot, "FovValue", new Vector3(0.127f, 0.036f, -0.0065f), 0.1f, new Vector2(0.03f, 0.02f), "");
             AddTouchButton(_deckRoot, "FovPlus", "+", new Vector3(0.156f, 0.036f, -0.009f), new Vector3(0.024f, 0.024f, 0.006f), 0.14f, keyCol, () => AdjustFov(5f));
 
-            Create3DText(_deckRoot, "SmoothCaption", new Vector3(0.127f, 0.007f, -0.0065f), 0.07f, new Vector2(0.08f, 0.012f), "SMOOTH");
             AddTouchButton(_deckRoot, "SmoothMinus", "-", new Vector3(0.098f, -0.012f, -0.009f), new Vector3(0.024f, 0.024f, 0.006f), 0.14f, keyCol, () => AdjustSmoothing(-1));
             _smoothValueTmp = Create3DText(_deckRoot, "SmoothValue", new Vector3(0.127f, -0.012f, -0.0065f), 0.1f, new Vector2(0.03f, 0.02f), "");
             AddTouchButton(_deckRoot, "SmoothPlus", "+", new Vector3(0.156f, -0.012f, -0.009f), new Vector3(0.024f, 0.024f, 0.006f), 0.14f, keyCol, () => AdjustSmoothing(1));
@@ -209,11 +207,7 @@ namespace QuestLumen
                     bone = anim.GetBoneTransform(isLeft ? HumanBodyBones.LeftIndexDistal : HumanBodyBones.RightIndexDistal);
             }
 
-            // With no fingertip to follow, the trigger is switched off rather than left where it
-            // last was.
-            bool found = bone != null && bone.Pointer != IntPtr.Zero;
-            if (col != null) col.enabled = found;
-            if (!found) return false;
+            if (bone == null || bone.Pointer == IntPtr.Zero) return false;
 
             tip.SetPositionAndRotation(bone.position, bone.rotation);
             return true;
