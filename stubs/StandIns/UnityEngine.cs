@@ -613,9 +613,15 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
     }
 
-    public sealed class AndroidJavaClass : IDisposable
+    public class AndroidJavaObject : IDisposable
+    {
+        public T GetStatic<T>(string fieldName) => throw new NotSupportedException("No Android runtime on this machine: " + fieldName);
+        public void CallStatic(string methodName, params object[] args) => throw new NotSupportedException("No Android runtime on this machine: " + methodName);
+        public void Dispose() { }
+    }
+
+    public sealed class AndroidJavaClass : AndroidJavaObject
     {
         public AndroidJavaClass(string className) => throw new NotSupportedException("No Android runtime on this machine: " + className);
-        public void Dispose() { }
     }
 }
