@@ -613,15 +613,19 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
     }
 
+    /// <summary>No Android runtime here: a static call is printed as `[android] Class.method(args)`, and a static field reads as an empty object.</summary>
     public class AndroidJavaObject : IDisposable
     {
-        public T GetStatic<T>(string fieldName) => throw new NotSupportedException("No Android runtime on this machine: " + fieldName);
-        public void CallStatic(string methodName, params object[] args) => throw new NotSupportedException("No Android runtime on this machine: " + methodName);
+        protected string ClassName = "";
+        public T GetStatic<T>(string fieldName) where T : AndroidJavaObject, new() => new T { ClassName = ClassName + "." + fieldName };
+        public void CallStatic(string methodName, params object[] args) =>
+            Console.WriteLine($"[android] {ClassName}.{methodName}({string.Join(", ", args.Select(a => a is string[] list ? string.Join(";", list) : a?.ToString() ?? "null"))})");
         public void Dispose() { }
+        public override string ToString() => ClassName;
     }
 
     public sealed class AndroidJavaClass : AndroidJavaObject
     {
-        public AndroidJavaClass(string className) => throw new NotSupportedException("No Android runtime on this machine: " + className);
+        public AndroidJavaClass(string className) => ClassName = className;
     }
 }
