@@ -13,6 +13,7 @@ public abstract class HostTest : IDisposable
 {
     protected readonly GameHost.Host Host = new();
     protected readonly string Dir = Path.Combine(Path.GetTempPath(), "ql-tests", Guid.NewGuid().ToString("N"));
+    private readonly DateTime _started = DateTime.Now.AddSeconds(-1);
 
     protected HostTest()
     {
@@ -29,6 +30,13 @@ public abstract class HostTest : IDisposable
 
     public void Dispose()
     {
+        // Captures land in the headset's gallery folders where they are writable, so a test's
+        // own captures are removed there.
+        if (LumenMediaRecorder.IsRecording || LumenMediaRecorder.IsBusyFinalizing) LumenMediaRecorder.StopVideoRecording(true);
+        foreach (string d in new[] { LumenMediaRecorder.VideoSaveDirectory, LumenMediaRecorder.PhotoSaveDirectory })
+            if (d != null && Directory.Exists(d))
+                foreach (string f in Directory.GetFiles(d, "com.StressLevelZero.BONELAB-*").Where(f => File.GetLastWriteTime(f) >= _started))
+                    File.Delete(f);
         Directory.SetCurrentDirectory(Path.GetTempPath());
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }

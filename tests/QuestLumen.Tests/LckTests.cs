@@ -143,11 +143,10 @@ public class LckTests : HostTest
         Poke("Flip");
         Assert.Equal(!flipped, LumenLckCamera.IsFlipped);
 
-        string rec = Poke("Record");
-        bool recording = LumenMediaRecorder.IsRecording;
-        Assert.Contains(recording ? "[toast] LCK Recording Started!" : "[toast] Recording Error", rec);
-        Assert.Equal(recording ? "STOP" : "RECORD", Text("Record_Lbl"));
-        if (recording) Poke("Record");
+        Assert.Contains("[toast] LCK Recording Started!", Poke("Record"));
+        Assert.Equal("STOP", Text("Record_Lbl"));
+        Poke("Record");
+        Assert.False(LumenMediaRecorder.IsRecording);
 
         var renders = LensRenders(() => Poke("Photo"));
         Assert.Contains(renders, x => Math.Max(x.w, x.h) == 1920);
