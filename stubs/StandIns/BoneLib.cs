@@ -187,8 +187,6 @@ namespace BoneLib.Notifications
         public string Text { get; set; } = "";
         public Color Color { get; set; } = Color.white;
         public bool RichText { get; set; }
-
-        public static implicit operator NotificationText(string text) => new NotificationText { Text = text };
     }
 
     public class Notification

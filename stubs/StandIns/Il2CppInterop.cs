@@ -13,7 +13,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public IntPtr Pointer { get; private set; }
 
         public Il2CppObjectBase() { Pointer = new IntPtr(System.Threading.Interlocked.Add(ref _nextPointer, 16)); }
-        public Il2CppObjectBase(IntPtr pointer) : this() { }
 
         protected void ClearPointer() => Pointer = IntPtr.Zero;
 
@@ -27,7 +26,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public abstract class Il2CppArrayBase<T> : IEnumerable<T>
     {
         public abstract int Length { get; }
-        public int Count => Length;
         public abstract T this[int index] { get; set; }
 
         public IEnumerator<T> GetEnumerator()
@@ -79,8 +77,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
             set { if ((uint)index >= (uint)_length) throw new IndexOutOfRangeException(); Data[index] = value; }
         }
 
-        public T[] ToArray() => new Span<T>(Data, _length).ToArray();
-
         public static implicit operator Il2CppStructArray<T>(T[] values) => values == null ? null : new Il2CppStructArray<T>(values);
     }
 
@@ -98,8 +94,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
             get => _items[index];
             set => _items[index] = value;
         }
-
-        public static implicit operator Il2CppReferenceArray<T>(T[] values) => values == null ? null : new Il2CppReferenceArray<T>(values);
     }
 }
 
@@ -111,6 +105,5 @@ namespace Il2CppInterop.Runtime.Injection
 
         public static void RegisterTypeInIl2Cpp<T>() where T : class => RegisterTypeInIl2Cpp(typeof(T));
         public static void RegisterTypeInIl2Cpp(Type type) => Registered.Add(type);
-        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => Registered.Contains(typeof(T));
     }
 }

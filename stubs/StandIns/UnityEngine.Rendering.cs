@@ -8,8 +8,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum ShaderKeywordSpace { }
-
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, int> Ids = new();
@@ -32,7 +30,6 @@ namespace UnityEngine
 
         public static Shader Find(string name) => new Shader { name = name };
         public static void SetGlobalTexture(int id, Texture t) => GlobalTextures[id] = t;
-        public bool isSupported => true;
     }
 
     public sealed class Material : Object
@@ -58,16 +55,11 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public bool enableInstancing { get; set; }
         public string[] shaderKeywords => Keywords.ToArray();
 
         public void SetFloat(int id, float v) => Floats[id] = v;
-        public void SetFloat(string n, float v) => SetFloat(Shader.PropertyToID(n), v);
         public float GetFloat(int id) => Floats.TryGetValue(id, out float v) ? v : 0f;
-        public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
-        public void SetInt(int id, int v) => Floats[id] = v;
         public void SetVector(int id, Vector4 v) => Vectors[id] = v;
-        public void SetVector(string n, Vector4 v) => SetVector(Shader.PropertyToID(n), v);
         public Vector4 GetVector(int id) => Vectors.TryGetValue(id, out Vector4 v) ? v : (Colors.TryGetValue(id, out Color c) ? c : Vector4.zero);
         public Vector4 GetVector(string n) => GetVector(Shader.PropertyToID(n));
         public void SetColor(int id, Color c) => Colors[id] = c;
@@ -75,11 +67,9 @@ namespace UnityEngine
         public Color GetColor(int id) => Colors.TryGetValue(id, out Color c) ? c : (Vectors.TryGetValue(id, out Vector4 v) ? v : Color.clear);
         public Color GetColor(string n) => GetColor(Shader.PropertyToID(n));
         public void SetTexture(int id, Texture t) => Textures[id] = t;
-        public void SetTexture(string n, Texture t) => SetTexture(Shader.PropertyToID(n), t);
         public Texture GetTexture(int id) => Textures.TryGetValue(id, out Texture t) ? t : null;
         public Texture GetTexture(string n) => GetTexture(Shader.PropertyToID(n));
         public bool HasProperty(int id) => Floats.ContainsKey(id) || Vectors.ContainsKey(id) || Colors.ContainsKey(id) || Textures.ContainsKey(id);
-        public bool HasProperty(string n) => HasProperty(Shader.PropertyToID(n));
         public void EnableKeyword(string k) => Keywords.Add(k);
         public void DisableKeyword(string k) => Keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => Keywords.Contains(k);
@@ -92,12 +82,8 @@ namespace UnityEngine
         public readonly Dictionary<int, Texture> Textures = new();
 
         public void Clear() { Floats.Clear(); Vectors.Clear(); Textures.Clear(); }
-        public void SetFloat(int id, float v) => Floats[id] = v;
         public void SetVector(int id, Vector4 v) => Vectors[id] = v;
-        public void SetColor(int id, Color c) => Vectors[id] = c;
-        public void SetTexture(int id, Texture t) => Textures[id] = t;
         public Vector4 GetVector(int id) => Vectors.TryGetValue(id, out Vector4 v) ? v : Vector4.zero;
-        public float GetFloat(int id) => Floats.TryGetValue(id, out float v) ? v : 0f;
 
         internal void CopyFrom(MaterialPropertyBlock o)
         {
@@ -132,7 +118,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -142,12 +127,10 @@ namespace UnityEngine
         private Bounds? _localBounds;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -161,24 +144,8 @@ namespace UnityEngine
             set => _materials = value == null ? Array.Empty<Material>() : value.ToArray();
         }
 
-        /// <summary>Unity gives the renderer its own copy of the material on first access.</summary>
-        public Material material
-        {
-            get
-            {
-                if (_materials.Length == 0) return null;
-                if (!_instanced) { _materials[0] = new Material(_materials[0]) { name = _materials[0].name + " (Instance)" }; _instanced = true; }
-                return _materials[0];
-            }
-            set => sharedMaterial = value;
-        }
-        private bool _instanced;
-
-        public Il2CppReferenceArray<Material> materials { get => sharedMaterials; set => sharedMaterials = value; }
-
         public void SetPropertyBlock(MaterialPropertyBlock block) => _block.CopyFrom(block);
         public void GetPropertyBlock(MaterialPropertyBlock block) => block.CopyFrom(_block);
-        public bool HasPropertyBlock() => _block.Floats.Count + _block.Vectors.Count + _block.Textures.Count > 0;
 
         internal virtual Mesh SourceMesh => GetComponent<MeshFilter>()?.sharedMesh;
 
@@ -221,14 +188,12 @@ namespace UnityEngine
     }
 
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
     public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
 
         /// <summary>RGBA bytes, bottom row first, as the GPU would read them back.</summary>
         internal byte[] Pixels;
@@ -239,22 +204,6 @@ namespace UnityEngine
             if (Pixels == null || Pixels.Length != n) Pixels = new byte[n];
             return Pixels;
         }
-
-        /// <summary>A pixel's colour (x from the left, y from the bottom), for the host's printouts and checks.</summary>
-        public Color HostReadPixel(int x, int y)
-        {
-            byte[] p = EnsurePixels();
-            int i = (y * Math.Max(1, width) + x) * 4;
-            return new Color(p[i] / 255f, p[i + 1] / 255f, p[i + 2] / 255f, p[i + 3] / 255f);
-        }
-    }
-
-    public enum TextureFormat { RGBA32 = 4 }
-
-    public sealed class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
     }
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, R8 = 16, RG16 = 25, DefaultHDR = 9, RGB111110Float = 22 }
@@ -262,8 +211,6 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        private bool _created;
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
             this.width = width;
@@ -275,13 +222,9 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool sRGB => format == RenderTextureFormat.ARGB32 || format == RenderTextureFormat.Default;
 
-        public bool Create() { _created = true; EnsurePixels(); return true; }
-        public bool IsCreated() => _created;
-        public void Release() { _created = false; Pixels = null; }
+        public bool Create() { EnsurePixels(); return true; }
+        public void Release() { Pixels = null; }
     }
 
     public static class Graphics
@@ -301,7 +244,6 @@ namespace UnityEngine
         }
 
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
     }
 
     public static class SystemInfo
@@ -320,14 +262,10 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public RenderTexture targetTexture { get; set; }
-        public float depth { get; set; }
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
         public int RenderCount { get; private set; }
 
@@ -361,8 +299,6 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object =>
             typeof(T) == typeof(Shader) ? new Shader { name = System.IO.Path.GetFileNameWithoutExtension(name) } as T : null;
-
-        public void Unload(bool unloadAllLoadedObjects) => Loaded.Remove(this);
     }
 }
 
@@ -467,8 +403,6 @@ namespace UnityEngine.Rendering
         public int width { get; internal set; }
         public int height { get; internal set; }
         public IntPtr GetDataRaw(int layer) => _data?.Ptr ?? IntPtr.Zero;
-        public void Update() { }
-        public void WaitForCompletion() { }
     }
 
     public static class AsyncGPUReadback
@@ -534,16 +468,7 @@ namespace UnityEngine.Rendering.Universal
         public ScriptableRenderer scriptableRenderer { get; set; }
         public bool renderPostProcessing { get; set; }
         public AntialiasingMode antialiasing { get; set; }
-        public bool renderShadows { get; set; } = true;
-        public bool requiresColorTexture { get; set; }
-        public bool requiresDepthTexture { get; set; }
         public bool allowXRRendering { get; set; } = true;
-    }
-
-    public static class CameraExtensions
-    {
-        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera) =>
-            camera.GetComponent<UniversalAdditionalCameraData>() ?? camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
     }
 }
 
@@ -566,20 +491,12 @@ namespace UnityEngine.UI
 {
     public sealed class CanvasScaler : MonoBehaviour
     {
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
-
     public static class SceneManager
     {
-        public static Scene HostActiveScene { get; set; }
-        public static Scene GetActiveScene() => HostActiveScene;
     }
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object obj) => obj is Object o ? this == o : obj is null && !IsAlive;
         public override int GetHashCode() => _instanceId;
         public override string ToString() => name;
@@ -47,9 +46,6 @@ namespace UnityEngine
             if (obj is null || !obj.IsAlive) return;
             obj.OnDestroyed();
         }
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
 
         internal virtual void OnDestroyed()
         {
@@ -70,7 +66,6 @@ namespace UnityEngine
         private readonly List<Component> _components = new();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -79,7 +74,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;
@@ -107,7 +101,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class => _components.FirstOrDefault(c => c.IsAlive && c is T) as T;
         public T[] GetComponents<T>() where T : class => _components.Where(c => c.IsAlive).OfType<T>().ToArray();
-        internal IEnumerable<Component> Components => _components.Where(c => c.IsAlive);
         internal void RemoveComponent(Component c) => _components.Remove(c);
 
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class =>
@@ -146,7 +139,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
@@ -227,14 +219,9 @@ namespace UnityEngine
             return Vector3.Scale(Quaternion.Inverse(localRotation) * (local - localPosition), Reciprocal(localScale));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
         public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
 
         private static Vector3 Reciprocal(Vector3 s) => new Vector3(s.x != 0f ? 1f / s.x : 0f, s.y != 0f ? 1f / s.y : 0f, s.z != 0f ? 1f / s.z : 0f);
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -255,17 +242,6 @@ namespace UnityEngine
         {
             for (Transform t = this; t != null; t = t._parent) if (t == p) return true;
             return false;
-        }
-
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (string part in n.Split('/'))
-            {
-                t = t._children.FirstOrDefault(c => c.gameObject.name == part);
-                if (t == null) return null;
-            }
-            return t;
         }
 
         internal IEnumerable<Transform> SelfAndDescendants(bool includeInactive)
@@ -322,15 +298,12 @@ namespace UnityEngine
         public float distance { get; set; }
         // Kept as an instance id, as the engine's struct does, so the struct stays unmanaged.
         public Collider collider { get => Object.FindByInstanceId(_colliderId) as Collider; set => _colliderId = value is null ? 0 : value.GetInstanceID(); }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         internal bool Queryable(int mask, QueryTriggerInteraction q) =>
             IsAlive && enabled && gameObject.activeInHierarchy && (mask & (1 << gameObject.layer)) != 0 && !(isTrigger && q == QueryTriggerInteraction.Ignore);
@@ -427,15 +400,12 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Vector3 velocity { get; set; }
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
 
         private static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) =>
             Object.FindObjectsOfType<Collider>().Where(c => c.Queryable(mask, q));
@@ -456,9 +426,6 @@ namespace UnityEngine
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -505,7 +472,6 @@ namespace UnityEngine
 
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
 
     public sealed class Light : Behaviour
     {
@@ -516,9 +482,6 @@ namespace UnityEngine
         public float spotAngle { get; set; } = 30f;
         public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; }
-        public LightRenderMode renderMode { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
     }
 
     public sealed class ReflectionProbe : Behaviour
@@ -558,8 +521,6 @@ namespace UnityEngine
         private static bool _loop;
         private static float _startedAt;
 
-        public static string[] devices => new[] { "Headset Microphone" };
-
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
             _clip = new AudioClip { name = "Microphone", samples = lengthSec * frequency, frequency = frequency, channels = 1 };
@@ -569,7 +530,6 @@ namespace UnityEngine
         }
 
         public static void End(string deviceName) => _clip = null;
-        public static bool IsRecording(string deviceName) => _clip != null;
 
         public static int GetPosition(string deviceName)
         {
@@ -597,7 +557,6 @@ namespace UnityEngine
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 
     public sealed class RectTransform : Component
@@ -609,8 +568,6 @@ namespace UnityEngine
     {
         internal override void OnAdded() { if (GetComponent<RectTransform>() == null) gameObject.AddComponent<RectTransform>(); }
         public RenderMode renderMode { get; set; }
-        public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
     }
 
     /// <summary>No Android runtime here: a static call is printed as `[android] Class.method(args)`, and a static field reads as an empty object.</summary>
