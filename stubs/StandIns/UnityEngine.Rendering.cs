@@ -77,20 +77,16 @@ namespace UnityEngine
 
     public sealed class MaterialPropertyBlock
     {
-        public readonly Dictionary<int, float> Floats = new();
         public readonly Dictionary<int, Vector4> Vectors = new();
-        public readonly Dictionary<int, Texture> Textures = new();
 
-        public void Clear() { Floats.Clear(); Vectors.Clear(); Textures.Clear(); }
+        public void Clear() => Vectors.Clear();
         public void SetVector(int id, Vector4 v) => Vectors[id] = v;
         public Vector4 GetVector(int id) => Vectors.TryGetValue(id, out Vector4 v) ? v : Vector4.zero;
 
         internal void CopyFrom(MaterialPropertyBlock o)
         {
             Clear();
-            foreach (var p in o.Floats) Floats[p.Key] = p.Value;
             foreach (var p in o.Vectors) Vectors[p.Key] = p.Value;
-            foreach (var p in o.Textures) Textures[p.Key] = p.Value;
         }
     }
 
@@ -102,9 +98,8 @@ namespace UnityEngine
         public Il2CppStructArray<int> triangles { get; set; }
         public Bounds bounds { get; set; }
         public int subMeshCount { get; set; } = 1;
-        public bool isReadable { get; private set; } = true;
 
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
+        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void RecalculateBounds()
         {
@@ -267,12 +262,10 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public RenderTexture targetTexture { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
-        public int RenderCount { get; private set; }
 
         /// <summary>Draws no geometry: fills the target texture with the background colour.</summary>
         public void Render()
         {
-            RenderCount++;
             RenderPipelineManager.RaiseBeginCameraRendering(this);
             if (targetTexture == null) return;
             byte[] p = targetTexture.EnsurePixels();
@@ -286,15 +279,10 @@ namespace UnityEngine
 
     public sealed class AssetBundle : Object
     {
-        private static readonly List<AssetBundle> Loaded = new();
-
         /// <summary>Compiled shaders can't be had here: any non-empty bundle answers LoadAsset with a Shader of the asked name.</summary>
         public static AssetBundle LoadFromMemory(byte[] binary)
         {
-            if (binary == null || binary.Length == 0) return null;
-            var b = new AssetBundle();
-            Loaded.Add(b);
-            return b;
+            return binary == null || binary.Length == 0 ? null : new AssetBundle();
         }
 
         public T LoadAsset<T>(string name) where T : Object =>
@@ -400,8 +388,6 @@ namespace UnityEngine.Rendering
         public bool done => true;
         public bool hasError => _data == null;
         public int layerDataSize => _data?.Size ?? 0;
-        public int width { get; internal set; }
-        public int height { get; internal set; }
         public IntPtr GetDataRaw(int layer) => _data?.Ptr ?? IntPtr.Zero;
     }
 
@@ -409,11 +395,7 @@ namespace UnityEngine.Rendering
     {
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0)
         {
-            if (src == null) return default;
-            AsyncGPUReadbackRequest r = AsyncGPUReadbackRequest.From(src.EnsurePixels());
-            r.width = src.width;
-            r.height = src.height;
-            return r;
+            return src == null ? default : AsyncGPUReadbackRequest.From(src.EnsurePixels());
         }
 
         public static void WaitAllRequests() { }

@@ -255,21 +255,17 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; private set; }
         public static float deltaTime { get; private set; } = 1f / 72f;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; } = 1f / 72f;
         public static float realtimeSinceStartup { get; private set; }
-        public static int frameCount { get; private set; }
 
         /// <summary>The host's frame step: advances every clock by dt.</summary>
         public static void HostAdvance(float dt)
         {
             deltaTime = unscaledDeltaTime = dt;
-            time += dt;
             unscaledTime += dt;
             realtimeSinceStartup += dt;
-            frameCount++;
         }
     }
 
