@@ -121,6 +121,9 @@ namespace QuestLumen
         public static void OnLevelLoaded()
         {
             if (!LumenPreferences.IsQuestDevice) return;
+            // The new level brings its own reflection intensity; an original read before it
+            // loaded is not written into it.
+            _origReflectionIntensity = -1.0f;
             ClearSceneState();
             // The rig scan waits 1.25 s after load, which gives level objects time to spawn and
             // settle.

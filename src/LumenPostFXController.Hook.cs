@@ -42,11 +42,11 @@ namespace QuestLumen
 
                 // The final blit runs only when the camera renders through an intermediate
                 // texture, so that is forced on; the blit then draws with the post-FX material.
-                _origIntermediateMode = renderer.intermediateTextureMode;
-                _origBlitMat = renderer.m_BlitMaterial;
+                _origIntermediateMode = renderer.m_IntermediateTextureMode;
+                _origBlitMat = renderer.m_FinalBlitPass.m_BlitMaterial;
                 _renderer = renderer;
-                renderer.intermediateTextureMode = IntermediateTextureMode.Always;
-                renderer.m_BlitMaterial = _matStereo;
+                renderer.m_IntermediateTextureMode = IntermediateTextureMode.Always;
+                renderer.m_FinalBlitPass.m_BlitMaterial = _matStereo;
 
                 SuppressVrsFeatures(renderer);
 
@@ -79,8 +79,8 @@ namespace QuestLumen
             {
                 if (_renderer != null && _renderer.Pointer != IntPtr.Zero)
                 {
-                    _renderer.m_BlitMaterial = _origBlitMat;
-                    _renderer.intermediateTextureMode = _origIntermediateMode;
+                    _renderer.m_FinalBlitPass.m_BlitMaterial = _origBlitMat;
+                    _renderer.m_IntermediateTextureMode = _origIntermediateMode;
                 }
             }
             catch { }

@@ -59,6 +59,7 @@ namespace GameHost
             Hooking.HostReset();
             Page.Root.RemoveAll();
             Application.HostPlatform = pcvr ? RuntimePlatform.WindowsPlayer : RuntimePlatform.Android;
+            RenderSettings.reflectionIntensity = 1f;
 
             Assembly mod = Assembly.Load("QuestLumen");
             MelonInfoAttribute info = mod.GetCustomAttribute<MelonInfoAttribute>()
@@ -466,6 +467,8 @@ namespace GameHost
             sun.intensity = 1.2f;
             sun.color = new Color(1f, 0.96f, 0.9f);
             RenderSettings.sun = sun;
+            // The level's own lighting settings; the start scene keeps 1.
+            RenderSettings.reflectionIntensity = 0.5f;
 
             Node("ReflectionProbe", null, new Vector3(0f, 1.5f, 2f)).AddComponent<ReflectionProbe>();
 
@@ -556,7 +559,7 @@ namespace GameHost
             Console.WriteLine($"  keywords {Fmt(m.shaderKeywords)}");
         }
 
-        /// <summary>Every public setting of the URP asset, its renderer and RenderSettings.</summary>
+        /// <summary>Every public setting of the URP asset, its renderers, the final blit pass and RenderSettings.</summary>
         private static void PrintPipeline()
         {
             var asset = GraphicsSettings.renderPipelineAsset as UniversalRenderPipelineAsset;
@@ -567,6 +570,7 @@ namespace GameHost
                 foreach (ScriptableRenderer r in asset.HostRenderers)
                 {
                     PrintProperties("urp.renderer " + r.GetType().Name, r);
+                    if (r is UniversalRenderer u) PrintProperties("urp.renderer UniversalRenderer.m_FinalBlitPass", u.m_FinalBlitPass);
                     foreach (ScriptableRendererFeature f in r.rendererFeatures) Console.WriteLine($"urp.renderer feature {f.name} active={f.isActive}");
                 }
             }

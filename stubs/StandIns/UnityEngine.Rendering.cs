@@ -431,11 +431,14 @@ namespace UnityEngine.Rendering.Universal
         public List<ScriptableRendererFeature> rendererFeatures { get; } = new();
     }
 
+    /// <summary>
+    /// The renderer's private fields, as the interop assemblies expose them. The final blit pass
+    /// is built with the pipeline's core blit material and draws the frame's last blit with it.
+    /// </summary>
     public sealed class UniversalRenderer : ScriptableRenderer
     {
-        public IntermediateTextureMode intermediateTextureMode { get; set; } = IntermediateTextureMode.Auto;
-        /// <summary>The final blit's material; the renderer makes its own.</summary>
-        public Material m_BlitMaterial { get; set; } = new Material(Shader.Find("Hidden/Universal/CoreBlit"));
+        public IntermediateTextureMode m_IntermediateTextureMode { get; set; } = IntermediateTextureMode.Auto;
+        public Internal.FinalBlitPass m_FinalBlitPass { get; set; } = new(new Material(Shader.Find("Hidden/Universal/CoreBlit")));
     }
 
     public static class UniversalRenderPipeline
@@ -451,6 +454,15 @@ namespace UnityEngine.Rendering.Universal
         public bool renderPostProcessing { get; set; }
         public AntialiasingMode antialiasing { get; set; }
         public bool allowXRRendering { get; set; } = true;
+    }
+}
+
+namespace UnityEngine.Rendering.Universal.Internal
+{
+    public sealed class FinalBlitPass : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    {
+        public FinalBlitPass(Material blitMaterial) => m_BlitMaterial = blitMaterial;
+        public Material m_BlitMaterial { get; set; }
     }
 }
 

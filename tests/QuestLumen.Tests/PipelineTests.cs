@@ -22,11 +22,11 @@ public class PipelineTests : HostTest
 
     private static Light Sun => Named("QuestLumen_SpecularSun").GetComponent<Light>();
 
-    /// <summary>Starts the mod and loads the level, past the 1.25 s wait for the lighting rig.</summary>
+    /// <summary>Starts the mod, runs a frame in the start scene and loads the level, past the 1.25 s wait for the lighting rig.</summary>
     private void Loaded()
     {
         Start();
-        Run("load", "frames 100");
+        Run("frames 1", "load", "frames 100");
     }
 
     private sealed class VrsFeature : ScriptableRendererFeature { }
@@ -35,8 +35,8 @@ public class PipelineTests : HostTest
     public void PostFxPage_ReachesTheHeadsetMaterial_AndOffGivesTheRendererItsBlitBack()
     {
         Loaded();
-        Assert.Equal("QuestLumen_PostFX_Stereo", Renderer.m_BlitMaterial.name);
-        Assert.Equal(IntermediateTextureMode.Always, Renderer.intermediateTextureMode);
+        Assert.Equal("QuestLumen_PostFX_Stereo", Renderer.m_FinalBlitPass.m_BlitMaterial.name);
+        Assert.Equal(IntermediateTextureMode.Always, Renderer.m_IntermediateTextureMode);
         Assert.Equal(new Vector4(1f / 1680f, 1f / 1760f, 1680f, 1760f), PostFx.GetVector("_QL_Texel"));
         Assert.Contains("QL_MULTIVIEW", PostFx.shaderKeywords);
 
@@ -60,8 +60,8 @@ public class PipelineTests : HostTest
         Run($"set {Fx}Enable Bloom = false", "frames 1");
         Assert.Equal(0f, PostFx.GetVector("_QL_Bloom").x);
 
-        Assert.Contains("UniversalRenderer.m_BlitMaterial = " + OwnBlit, Run($"set {Fx}Enable VR Post-FX = false", "frames 1", "pipeline"));
-        Assert.Equal(IntermediateTextureMode.Auto, Renderer.intermediateTextureMode);
+        Assert.Contains("UniversalRenderer.m_FinalBlitPass.m_BlitMaterial = " + OwnBlit, Run($"set {Fx}Enable VR Post-FX = false", "frames 1", "pipeline"));
+        Assert.Equal(IntermediateTextureMode.Auto, Renderer.m_IntermediateTextureMode);
         Assert.Contains("m_BlitMaterial = QuestLumen_PostFX_Stereo", Run($"set {Fx}Enable VR Post-FX = true", "frames 1", "pipeline"));
         Assert.Contains("m_BlitMaterial = " + OwnBlit, Run("set Quest Lumen > Master Enable = false", "frames 1", "pipeline"));
     }
@@ -171,10 +171,10 @@ public class PipelineTests : HostTest
     {
         Loaded();
         var probe = Object.FindObjectOfType<ReflectionProbe>();
-        Assert.Equal(2.2f, RenderSettings.reflectionIntensity, 4);
+        Assert.Equal(1.1f, RenderSettings.reflectionIntensity, 4);
         Assert.Equal(2.2f, probe.intensity, 4);
         Run($"set {Lit}PBR Reflection Boost = 1.5", "frames 1");
-        Assert.Equal(1.5f, RenderSettings.reflectionIntensity, 4);
+        Assert.Equal(0.75f, RenderSettings.reflectionIntensity, 4);
         Assert.Equal(1.5f, probe.intensity, 4);
     }
 
@@ -186,10 +186,10 @@ public class PipelineTests : HostTest
         UniversalRenderer renderer = Renderer;
         string output = Run("unload", "dump QuestLumen");
         Assert.DoesNotContain("QuestLumen_", output);
-        Assert.Equal(1f, RenderSettings.reflectionIntensity);
+        Assert.Equal(0.5f, RenderSettings.reflectionIntensity);
         Assert.Equal(1f, probe.intensity);
-        Assert.Equal(OwnBlit, renderer.m_BlitMaterial.name);
-        Assert.Equal(IntermediateTextureMode.Auto, renderer.intermediateTextureMode);
+        Assert.Equal(OwnBlit, renderer.m_FinalBlitPass.m_BlitMaterial.name);
+        Assert.Equal(IntermediateTextureMode.Auto, renderer.m_IntermediateTextureMode);
     }
 
     [Fact]
@@ -205,13 +205,13 @@ public class PipelineTests : HostTest
 
         Run("set Quest Lumen > Master Enable = false", "frames 1");
         Assert.True(vrs.isActive);
-        Assert.Equal(OwnBlit, Renderer.m_BlitMaterial.name);
+        Assert.Equal(OwnBlit, Renderer.m_FinalBlitPass.m_BlitMaterial.name);
         Assert.Equal(4, Urp.maxAdditionalLightsCount);
         Assert.Equal(UpscalingFilterSelection.Auto, Urp.upscalingFilter);
         Assert.Equal(1f, Urp.renderScale);
         Assert.False(Urp.fsrOverrideSharpness);
         Assert.Equal(0.92f, Urp.fsrSharpness, 4);
-        Assert.Equal(1f, RenderSettings.reflectionIntensity);
+        Assert.Equal(0.5f, RenderSettings.reflectionIntensity);
     }
 
     [Fact]
@@ -229,10 +229,10 @@ public class PipelineTests : HostTest
         {
             XRSettings.eyeTextureWidth = 1440;
             Run("frames 1");
-            Assert.Equal("QuestLumen_PostFX_Stereo", newRenderer.m_BlitMaterial.name);
-            Assert.Equal(IntermediateTextureMode.Always, newRenderer.intermediateTextureMode);
-            Assert.Equal(OwnBlit, oldRenderer.m_BlitMaterial.name);
-            Assert.Equal(IntermediateTextureMode.Auto, oldRenderer.intermediateTextureMode);
+            Assert.Equal("QuestLumen_PostFX_Stereo", newRenderer.m_FinalBlitPass.m_BlitMaterial.name);
+            Assert.Equal(IntermediateTextureMode.Always, newRenderer.m_IntermediateTextureMode);
+            Assert.Equal(OwnBlit, oldRenderer.m_FinalBlitPass.m_BlitMaterial.name);
+            Assert.Equal(IntermediateTextureMode.Auto, oldRenderer.m_IntermediateTextureMode);
             Assert.Equal(1440f, PostFx.GetVector("_QL_Texel").z);
         }
         finally { XRSettings.eyeTextureWidth = eyeW; }
