@@ -56,17 +56,27 @@ public static partial class LumenMediaRecorder
             _gameRing = null;
             _micRing = null;
 
-            string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
+            string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
             _activeVideoPath = System.IO.Path.Combine(VideoSaveDirectory, "com.StressLevelZero.BONELAB-" + stamp + ".mp4");
             _tempMuxPath = System.IO.Path.Combine(VideoSaveDirectory, ".ql_recording_" + stamp + ".tmp");
 
-            // NV12 ring: an RGBA texture a quarter of the width and 1.5 times the height holds the
-            // full luma plane followed by the interleaved chroma plane, byte for byte.
-            int packedW = _width / 4;
-            int packedH = _height * 3 / 2;
+            _vCodec = CreateHardwareAvcEncoder(_width, _height, _fps, bitrate);
+            if (_vCodec == IntPtr.Zero) throw new InvalidOperationException("video/avc encoder unavailable");
+
+            // The encoder's input format gives the row stride and the luma rows ahead of the
+            // chroma plane, which it may pad; a missing key means the nominal size.
+            nint inFmt = MediaNdk.AMediaCodec_getInputFormat(_vCodec);
+            if (!MediaNdk.AMediaFormat_getInt32(inFmt, "stride", out int stride)) stride = _width;
+            if (!MediaNdk.AMediaFormat_getInt32(inFmt, "slice-height", out int sliceHeight)) sliceHeight = _height;
+            MediaNdk.AMediaFormat_delete(inFmt);
+
+            // NV12 ring: an RGBA texture a quarter of the stride and 1.5 times the slice height
+            // holds the luma plane followed by the interleaved chroma plane, byte for byte.
+            int packedW = stride / 4;
+            int packedH = sliceHeight * 3 / 2;
             _nv12Mat = new Material(LumenShaderBank.NV12PackShader) { name = "QuestLumen_NV12Pack", hideFlags = HideFlags.HideAndDontSave };
             _nv12Mat.SetVector(IdYuvSize, new Vector4(_width, _height, 1f / _width, 1f / _height));
-            _nv12Mat.SetVector(IdYuvLayout, new Vector4(packedW, packedH, _height, _height / 2));
+            _nv12Mat.SetVector(IdYuvLayout, new Vector4(packedW, packedH, sliceHeight, sliceHeight / 2));
             for (int i = 0; i < Nv12RingCount; i++)
             {
                 var rt = new RenderTexture(packedW, packedH, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear)
@@ -78,9 +88,6 @@ public static partial class LumenMediaRecorder
                 rt.Create();
                 _nv12RingRT[i] = rt;
             }
-
-            _vCodec = CreateHardwareAvcEncoder(_width, _height, _fps, bitrate);
-            if (_vCodec == IntPtr.Zero) throw new InvalidOperationException("video/avc encoder unavailable");
 
             if (gameAudio) StartGameAudioTap();
             if (mic) StartMicrophone();
@@ -95,7 +102,7 @@ public static partial class LumenMediaRecorder
             _muxer = MediaNdk.AMediaMuxer_new((int)_outFile.SafeFileHandle.DangerousGetHandle(), 0);
             if (_muxer == IntPtr.Zero) throw new InvalidOperationException("muxer unavailable");
 
-            int frameBytes = _width * _height * 3 / 2;
+            int frameBytes = stride * sliceHeight * 3 / 2;
             _freeFramePool.Clear();
             for (int i = 0; i < FramePoolCount; i++) _freeFramePool.Push(new byte[frameBytes]);
 
@@ -174,9 +181,11 @@ public static partial class LumenMediaRecorder
         {
             // A looping one-second clip at the mix rate; PollMicrophoneChunkMainThread follows its
             // write position.
+            // A microphone already recording (voice chat) is left running at the stop.
+            bool alreadyRecording = Microphone.IsRecording(null);
             _micClip = Microphone.Start(null, true, 1, _sampleRate);
             if (_micClip == null || _micClip.Pointer == IntPtr.Zero) { _micClip = null; return; }
-            _weStartedMic = true;
+            _weStartedMic = !alreadyRecording;
             _micChannels = Math.Max(1, _micClip.channels);
             _micTotalSamples = _micClip.samples;
             _micReadBuf = new Il2CppStructArray<float>(MicChunkFloats * _micChannels);
@@ -243,7 +252,7 @@ public static partial class LumenMediaRecorder
             if (string.IsNullOrEmpty(PhotoSaveDirectory)) InitializePaths();
             if (string.IsNullOrEmpty(PhotoSaveDirectory)) return;
             System.IO.Directory.CreateDirectory(PhotoSaveDirectory);
-            string path = System.IO.Path.Combine(PhotoSaveDirectory, "com.StressLevelZero.BONELAB-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".png");
+            string path = System.IO.Path.Combine(PhotoSaveDirectory, "com.StressLevelZero.BONELAB-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".png");
             System.IO.File.WriteAllBytes(path, png);
 
             if (LumenPreferences.LckMirrorToUserData.Value && !string.IsNullOrEmpty(UserDataRecordingsDirectory))

@@ -527,6 +527,8 @@ namespace UnityEngine
 
         public static void End(string deviceName) => _clip = null;
 
+        public static bool IsRecording(string deviceName) => _clip != null;
+
         public static int GetPosition(string deviceName)
         {
             if (_clip == null) return 0;

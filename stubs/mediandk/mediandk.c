@@ -82,6 +82,8 @@ int AMediaCodec_configure(AMediaCodec *c, const AMediaFormat *fmt, void *surface
     AMediaFormat_getInt32(&c->format, "height", &h);
     AMediaFormat_getInt32(&c->format, "max-input-size", &max);
     c->cap = max > 0 ? (size_t)max : (w > 0 && h > 0) ? (size_t)w * h * 3 / 2 : 1 << 20;
+    /* A video encoder's input buffers hold its padded frame (see AMediaCodec_getInputFormat). */
+    if (w > 0 && h > 0 && c->cap < (size_t)w * ((h + 15) & ~15) * 3 / 2) c->cap = (size_t)w * ((h + 15) & ~15) * 3 / 2;
     for (int k = 0; k < NBUF; k++) c->data[k] = calloc(1, c->cap);
     c->data[NBUF] = calloc(1, 16);
     memcpy(c->data[NBUF], "codec-config", 12);
@@ -175,7 +177,16 @@ AMediaFormat *AMediaCodec_getOutputFormat(AMediaCodec *c) {
     return f;
 }
 
-AMediaFormat *AMediaCodec_getInputFormat(AMediaCodec *c) { return AMediaCodec_getOutputFormat(c); }
+/* A video encoder's input rows are the width apart, and it pads the luma plane to 16 rows. */
+AMediaFormat *AMediaCodec_getInputFormat(AMediaCodec *c) {
+    AMediaFormat *f = AMediaCodec_getOutputFormat(c);
+    int32_t w = 0, h = 0;
+    if (AMediaFormat_getInt32(f, "width", &w) && AMediaFormat_getInt32(f, "height", &h)) {
+        AMediaFormat_setInt32(f, "stride", w);
+        AMediaFormat_setInt32(f, "slice-height", (h + 15) & ~15);
+    }
+    return f;
+}
 
 int AMediaCodec_releaseOutputBuffer(AMediaCodec *c, size_t idx, bool render) {
     if (!c || idx > NBUF) return -1;

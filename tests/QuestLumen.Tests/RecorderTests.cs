@@ -136,7 +136,8 @@ public class RecorderTests : HostTest, IDisposable
     public void StartStopFromMenu_EachVideoQuality_SavesVideoAndGameAudio()
     {
         Level();
-        foreach (var (quality, w, h) in new[] { ("Performance_540p_30fps", 960, 540), ("HD_720p_30fps", 1280, 720), ("HD_720p_60fps", 1280, 720), ("FullHD_1080p_30fps", 1920, 1080) })
+        // The encoder pads its luma plane to 16 rows: 540p frames hold 544.
+        foreach (var (quality, w, h) in new[] { ("Performance_540p_30fps", 960, 544), ("HD_720p_30fps", 1280, 720), ("HD_720p_60fps", 1280, 720), ("FullHD_1080p_30fps", 1920, 1088) })
         {
             Run("set " + Lck + "Video Quality = " + quality);
             var records = Records(RecordFromMenu(10));
@@ -160,12 +161,30 @@ public class RecorderTests : HostTest, IDisposable
     }
 
     [Fact]
-    public void MicrophoneOnly_SavesTheMicsSilenceAsTheAudioTrack()
+    public void MicrophoneOnly_SavesTheMicsSilenceAsTheAudioTrack_AndStopsOnlyAMicItStarted()
     {
         Level("Record Game Audio = false", "Record Quest Microphone = true");
         var audio = Records(RecordFromMenu(20)).Where(r => r.track == 1).ToList();
         Assert.NotEmpty(audio);
         Assert.All(Pcm(audio), s => Assert.Equal(0, s));
+        Assert.False(Microphone.IsRecording(null));
+
+        // Voice chat already has the microphone.
+        Microphone.Start(null, true, 1, 48000);
+        RecordFromMenu(5);
+        Assert.True(Microphone.IsRecording(null));
+        Microphone.End(null);
+    }
+
+    [Fact]
+    public void TwoPhotosInOneSecond_LeaveTwoFiles_AndTwoMirrorCopies()
+    {
+        Level();
+        string output = Run("press " + Lck + "Take Photo (.png -> Quest)", "frames 10", "press " + Lck + "Take Photo (.png -> Quest)", "frames 10");
+        string[] names = Regex.Matches(output, @"LCK Photo Saved!: (\S+)").Select(m => m.Groups[1].Value).Distinct().ToArray();
+        Assert.Equal(2, names.Length);
+        foreach (string dir in new[] { LumenMediaRecorder.PhotoSaveDirectory, LumenMediaRecorder.UserDataRecordingsDirectory })
+            Assert.All(names, name => Assert.True(File.Exists(Path.Combine(dir, name))));
     }
 
     [Fact]
