@@ -83,7 +83,8 @@ int AMediaCodec_configure(AMediaCodec *c, const AMediaFormat *fmt, void *surface
     AMediaFormat_getInt32(&c->format, "max-input-size", &max);
     c->cap = max > 0 ? (size_t)max : (w > 0 && h > 0) ? (size_t)w * h * 3 / 2 : 1 << 20;
     /* A video encoder's input buffers hold its padded frame (see AMediaCodec_getInputFormat). */
-    if (w > 0 && h > 0 && c->cap < (size_t)w * ((h + 15) & ~15) * 3 / 2) c->cap = (size_t)w * ((h + 15) & ~15) * 3 / 2;
+    size_t padded = (size_t)w * ((h + 15) & ~15) * 3 / 2;
+    if (w > 0 && h > 0 && c->cap < padded) c->cap = padded;
     for (int k = 0; k < NBUF; k++) c->data[k] = calloc(1, c->cap);
     c->data[NBUF] = calloc(1, 16);
     memcpy(c->data[NBUF], "codec-config", 12);
