@@ -63,7 +63,7 @@ public static class LumenPresetManager
             }
 
             // Save original user preferences to restore later
-            string originalSettings = SerializeCurrentToText("User Snapshot");
+            var originalSettings = LumenPreferences.Category.Entries.ConvertAll(e => e.BoxedValue);
 
             // Applying each seed preset changes the live preferences so it can be serialized,
             // which is why the user's settings are snapshotted above and restored after the loop.
@@ -77,19 +77,27 @@ public static class LumenPresetManager
                 ("Natural_Max_FPS.ini",       LumenVisualPreset.NaturalMaxFPS,    "Natural Max FPS")
             };
 
-            foreach (var seed in seeds)
+            try
             {
-                string path = Path.Combine(PresetsDirectory, seed.FileName);
-                if (!File.Exists(path))
+                foreach (var seed in seeds)
                 {
-                    LumenPreferences.ApplyPreset(seed.PresetTag);
-                    File.WriteAllText(path, SerializeCurrentToText(seed.FriendlyName));
+                    string path = Path.Combine(PresetsDirectory, seed.FileName);
+                    if (!File.Exists(path))
+                    {
+                        LumenPreferences.ApplyPreset(seed.PresetTag);
+                        File.WriteAllText(path, SerializeCurrentToText(seed.FriendlyName));
+                    }
                 }
             }
-
-            // Restore user snapshot
-            ApplyFromText(originalSettings);
-            LumenPreferences.Save();
+            finally
+            {
+                // Restore user snapshot, also when a seed file could not be written
+                for (int i = 0; i < originalSettings.Count; i++)
+                {
+                    LumenPreferences.Category.Entries[i].BoxedValue = originalSettings[i];
+                }
+                LumenPreferences.Save();
+            }
             MelonLogger.Msg("[QuestLumen] Seeded starter .ini presets into " + PresetsDirectory);
         }
         catch (Exception ex)

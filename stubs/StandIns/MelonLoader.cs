@@ -153,6 +153,7 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; protected set; }
+        public abstract object BoxedValue { get; set; }
         internal abstract string GetValueText();
     }
 
@@ -160,6 +161,7 @@ namespace MelonLoader
     {
         public T Value { get; set; }
         public T DefaultValue { get; }
+        public override object BoxedValue { get => Value; set => Value = (T)value; }
 
         internal MelonPreferences_Entry(string identifier, T defaultValue)
         {

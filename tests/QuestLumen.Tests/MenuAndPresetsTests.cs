@@ -20,12 +20,15 @@ public class MenuAndPresetsTests : HostTest
         foreach (string f in StarterPresets) Assert.True(File.Exists(Path.Combine(PresetsDir, f)), f);
         Assert.Contains("Tonemapper = Neutral", File.ReadAllText(Path.Combine(PresetsDir, "Natural_Max_FPS.ini")));
 
-        // The seeds are written again when missing, and the user's own values survive the seeding.
-        Run("set Bloom & Post-FX > Contrast = 1.4");
+        // The seeds are written again when missing, and the user's own values survive the seeding
+        // unrounded, even when the last seed can't be written.
+        Run("set Bloom & Post-FX > Contrast = 1.234", "set Quest Lumen > Master Enable = false");
         foreach (string f in StarterPresets) File.Delete(Path.Combine(PresetsDir, f));
+        Directory.CreateDirectory(Path.Combine(PresetsDir, StarterPresets[^1]));
         Start();
-        Assert.All(StarterPresets, f => Assert.True(File.Exists(Path.Combine(PresetsDir, f))));
-        Assert.Equal(1.4f, LumenPreferences.Contrast.Value, 3);
+        Assert.All(StarterPresets[..^1], f => Assert.True(File.Exists(Path.Combine(PresetsDir, f))));
+        Assert.Equal(1.234f, LumenPreferences.Contrast.Value);
+        Assert.False(LumenPreferences.ModEnabled.Value);
         Assert.Equal(LumenTonemapMode.ACESFilmic, LumenPreferences.Tonemapper.Value);
     }
 
