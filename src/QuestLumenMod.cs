@@ -175,7 +175,7 @@ public class QuestLumenMod : MelonMod
         {
             // Unboxes the menu's System.Enum. Throws InvalidCastException if the element holds a
             // different enum type.
-            var newVal = (LumenFsrMode)(object)val;
+            var newVal = (LumenFsrMode)val;
             LumenPreferences.FsrMode.Value = newVal;
             // The twin is only created later in this method, hence the null check.
             if (_subFsrElem != null) _subFsrElem.Value = newVal;
@@ -223,12 +223,12 @@ public class QuestLumenMod : MelonMod
         // saved here.
         _lckPage.CreateEnum("Camera Mode", goldenCrisp, LumenLckCamera.CurrentMode, (System.Enum val) =>
         {
-            LumenLckCamera.SetMode((LckCameraMode)(object)val);
+            LumenLckCamera.SetMode((LckCameraMode)val);
         });
 
         _lckPage.CreateEnum("Video Quality", mintGreen, LumenPreferences.LckQuality.Value, (System.Enum val) =>
         {
-            LumenPreferences.LckQuality.Value = (LckVideoQuality)(object)val;
+            LumenPreferences.LckQuality.Value = (LckVideoQuality)val;
             LumenPreferences.Save();
             LumenLckCamera.RefreshButtonVisuals();
         });
@@ -337,9 +337,7 @@ public class QuestLumenMod : MelonMod
 
         foreach (var filePath in presets)
         {
-            // Local copy so each Load button's closure holds its own file path.
-            string capturedPath = filePath;
-            string fileName = System.IO.Path.GetFileName(capturedPath);
+            string fileName = System.IO.Path.GetFileName(filePath);
             // Case-insensitive prefix check. Files starting with CustomSlot or QuestLumen_Preset
             // are shown in gold; everything else is cyan.
             bool isSlot = fileName.StartsWith("CustomSlot", System.StringComparison.OrdinalIgnoreCase)
@@ -349,7 +347,7 @@ public class QuestLumenMod : MelonMod
             {
                 // On success, every subsystem is flagged and the menu is rebuilt so the sliders
                 // show the loaded values. On failure, only a warning toast appears.
-                bool ok = LumenPresetManager.LoadPresetFile(capturedPath);
+                bool ok = LumenPresetManager.LoadPresetFile(filePath);
                 if (ok)
                 {
                     NotifyAllDirty();
@@ -429,7 +427,7 @@ public class QuestLumenMod : MelonMod
         // Twin of the root-page FSR element, and keeps _mainFsrElem in step.
         _subFsrElem = _postPage.CreateEnum("Quest FSR 1.0", mintGreen, LumenPreferences.FsrMode.Value, (System.Enum val) =>
         {
-            var newVal = (LumenFsrMode)(object)val;
+            var newVal = (LumenFsrMode)val;
             LumenPreferences.FsrMode.Value = newVal;
             if (_mainFsrElem != null) _mainFsrElem.Value = newVal;
             LumenPreferences.Save();
@@ -497,7 +495,7 @@ public class QuestLumenMod : MelonMod
 
         _postPage.CreateEnum("Tonemapper", cyberpunkPurple, LumenPreferences.Tonemapper.Value, (System.Enum val) =>
         {
-            LumenPreferences.Tonemapper.Value = (LumenTonemapMode)(object)val;
+            LumenPreferences.Tonemapper.Value = (LumenTonemapMode)val;
             LumenPreferences.Save();
             LumenPostFXController.MarkDirty();
         });
@@ -686,13 +684,13 @@ public class QuestLumenMod : MelonMod
 
         _tacPage.CreateEnum("Light Mount Mode", coolCyan, LumenPreferences.TacLightMount.Value, (System.Enum val) =>
         {
-            LumenPreferences.TacLightMount.Value = (TacLightMountMode)(object)val;
+            LumenPreferences.TacLightMount.Value = (TacLightMountMode)val;
             LumenPreferences.Save();
         });
 
         _tacPage.CreateEnum("Beam Color", neonPink, LumenPreferences.TacLightColor.Value, (System.Enum val) =>
         {
-            LumenPreferences.TacLightColor.Value = (TacLightColorPreset)(object)val;
+            LumenPreferences.TacLightColor.Value = (TacLightColorPreset)val;
             LumenPreferences.Save();
         });
 
