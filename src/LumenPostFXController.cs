@@ -59,8 +59,8 @@ namespace QuestLumen
             if (!LumenShaderBank.EnsureLoaded()) return;
             // Both materials are recreated if the native object was destroyed, which is detected
             // by a zero Pointer, not only when the field is null.
-            if (_matStereo == null || _matStereo.Pointer == IntPtr.Zero) { var m = new Material(LumenShaderBank.PostFXShader!) { name = "QuestLumen_PostFX_Stereo", hideFlags = HideFlags.HideAndDontSave }; _matStereo = m; }
-            if (_matFlat == null || _matFlat.Pointer == IntPtr.Zero) { var m = new Material(LumenShaderBank.PostFXShader!) { name = "QuestLumen_PostFX_Flat", hideFlags = HideFlags.HideAndDontSave }; _matFlat = m; LumenShaderBank.ConfigureStereoKeywords(_matFlat, false, false); }
+            if (_matStereo == null || _matStereo.Pointer == IntPtr.Zero) { _matStereo = new Material(LumenShaderBank.PostFXShader!) { name = "QuestLumen_PostFX_Stereo", hideFlags = HideFlags.HideAndDontSave }; }
+            if (_matFlat == null || _matFlat.Pointer == IntPtr.Zero) { _matFlat = new Material(LumenShaderBank.PostFXShader!) { name = "QuestLumen_PostFX_Flat", hideFlags = HideFlags.HideAndDontSave }; LumenShaderBank.ConfigureStereoKeywords(_matFlat, false, false); }
         }
 
         public static void PushUniforms()

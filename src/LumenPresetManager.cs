@@ -16,7 +16,7 @@ public static class LumenPresetManager
     {
         try
         {
-            PresetsDirectory = global::System.IO.Path.Combine(MelonEnvironment.UserDataDirectory, "QuestLumen", "Presets");
+            PresetsDirectory = Path.Combine(MelonEnvironment.UserDataDirectory, "QuestLumen", "Presets");
             Directory.CreateDirectory(PresetsDirectory);
             SeedStarterPresetsIfNeeded();
         }
@@ -139,10 +139,10 @@ public static class LumenPresetManager
             }
             // The list is sorted by file name alone, ignoring case, so the order does not depend
             // on the directory path.
-            result.Sort(new Comparison<string>(delegate (string a, string b)
+            result.Sort(delegate (string a, string b)
             {
                 return string.Compare(Path.GetFileName(a), Path.GetFileName(b), StringComparison.OrdinalIgnoreCase);
-            }));
+            });
         }
         catch
         {
@@ -235,8 +235,8 @@ public static class LumenPresetManager
         sb.AppendLine($"FsrSharpness = {LumenPreferences.FsrSharpness.Value.ToString("0.00", inv)}");
         sb.AppendLine();
         sb.AppendLine("[PostFX]");
-        sb.AppendLine($"EnablePostFX = {B(LumenPreferences.EnablePostFX.Value)}");
-        sb.AppendLine($"EnableBloom = {B(LumenPreferences.EnableBloom.Value)}");
+        sb.AppendLine($"EnablePostFX = {FormatBool(LumenPreferences.EnablePostFX.Value)}");
+        sb.AppendLine($"EnableBloom = {FormatBool(LumenPreferences.EnableBloom.Value)}");
         sb.AppendLine($"BloomIntensity = {LumenPreferences.BloomIntensity.Value.ToString("0.00", inv)}");
         sb.AppendLine($"BloomThreshold = {LumenPreferences.BloomThreshold.Value.ToString("0.00", inv)}");
         sb.AppendLine($"BloomSoftKnee = {LumenPreferences.BloomSoftKnee.Value.ToString("0.00", inv)}");
@@ -255,26 +255,26 @@ public static class LumenPresetManager
         sb.AppendLine($"ShadowLift = {LumenPreferences.ShadowLift.Value.ToString("0.00", inv)}");
         sb.AppendLine();
         sb.AppendLine("[Lighting]");
-        sb.AppendLine($"EnablePerPixelLighting = {B(LumenPreferences.EnablePerPixelLighting.Value)}");
+        sb.AppendLine($"EnablePerPixelLighting = {FormatBool(LumenPreferences.EnablePerPixelLighting.Value)}");
         sb.AppendLine($"MaxPixelLightsPerObject = {LumenPreferences.MaxPixelLightsPerObject.Value}");
-        sb.AppendLine($"AutoRelightEmissives = {B(LumenPreferences.AutoRelightEmissives.Value)}");
+        sb.AppendLine($"AutoRelightEmissives = {FormatBool(LumenPreferences.AutoRelightEmissives.Value)}");
         sb.AppendLine($"MaxWorldPoolLights = {LumenPreferences.MaxWorldPoolLights.Value}");
         sb.AppendLine($"WorldLightIntensity = {LumenPreferences.WorldLightIntensity.Value.ToString("0.00", inv)}");
         sb.AppendLine($"WorldLightRange = {LumenPreferences.WorldLightRange.Value.ToString("0.00", inv)}");
-        sb.AppendLine($"SynthesizeKeyLight = {B(LumenPreferences.SynthesizeKeyLight.Value)}");
-        sb.AppendLine($"EnableMuzzleFlashLight = {B(LumenPreferences.EnableMuzzleFlashLight.Value)}");
+        sb.AppendLine($"SynthesizeKeyLight = {FormatBool(LumenPreferences.SynthesizeKeyLight.Value)}");
+        sb.AppendLine($"EnableMuzzleFlashLight = {FormatBool(LumenPreferences.EnableMuzzleFlashLight.Value)}");
         sb.AppendLine($"MuzzleFlashIntensity = {LumenPreferences.MuzzleFlashIntensity.Value.ToString("0.00", inv)}");
-        sb.AppendLine($"EnableAvatarPresenceLight = {B(LumenPreferences.EnableAvatarPresenceLight.Value)}");
+        sb.AppendLine($"EnableAvatarPresenceLight = {FormatBool(LumenPreferences.EnableAvatarPresenceLight.Value)}");
         sb.AppendLine($"ReflectionBoost = {LumenPreferences.ReflectionBoost.Value.ToString("0.00", inv)}");
-        sb.AppendLine($"AdaptiveFpsGuard = {B(LumenPreferences.AdaptiveFpsGuard.Value)}");
+        sb.AppendLine($"AdaptiveFpsGuard = {FormatBool(LumenPreferences.AdaptiveFpsGuard.Value)}");
         sb.AppendLine();
         sb.AppendLine("[Shadows]");
-        sb.AppendLine($"EnableRealtimeShadows = {B(LumenPreferences.EnableRealtimeShadows.Value)}");
+        sb.AppendLine($"EnableRealtimeShadows = {FormatBool(LumenPreferences.EnableRealtimeShadows.Value)}");
         sb.AppendLine($"RealtimeShadowStrength = {LumenPreferences.RealtimeShadowStrength.Value.ToString("0.00", inv)}");
-        sb.AppendLine($"EnableWallShadows = {B(LumenPreferences.EnableWallShadows.Value)}");
-        sb.AppendLine($"EnableNpcAndPropShadows = {B(LumenPreferences.EnableNpcAndPropShadows.Value)}");
-        sb.AppendLine($"EnableFlashlightShadows = {B(LumenPreferences.EnableFlashlightShadows.Value)}");
-        sb.AppendLine($"EnableContactShadows = {B(LumenPreferences.EnableContactShadows.Value)}");
+        sb.AppendLine($"EnableWallShadows = {FormatBool(LumenPreferences.EnableWallShadows.Value)}");
+        sb.AppendLine($"EnableNpcAndPropShadows = {FormatBool(LumenPreferences.EnableNpcAndPropShadows.Value)}");
+        sb.AppendLine($"EnableFlashlightShadows = {FormatBool(LumenPreferences.EnableFlashlightShadows.Value)}");
+        sb.AppendLine($"EnableContactShadows = {FormatBool(LumenPreferences.EnableContactShadows.Value)}");
         sb.AppendLine($"ContactShadowStrength = {LumenPreferences.ContactShadowStrength.Value.ToString("0.00", inv)}");
         sb.AppendLine();
         sb.AppendLine("[TacticalLight]");
@@ -285,7 +285,7 @@ public static class LumenPresetManager
         sb.AppendLine($"TacLightIntensity = {LumenPreferences.TacLightIntensity.Value.ToString("0.00", inv)}");
         sb.AppendLine($"TacLightRange = {LumenPreferences.TacLightRange.Value.ToString("0.00", inv)}");
         sb.AppendLine($"TacLightSpotAngle = {LumenPreferences.TacLightSpotAngle.Value.ToString("0.00", inv)}");
-        sb.AppendLine($"EnableVolumetricBeam = {B(LumenPreferences.EnableVolumetricBeam.Value)}");
+        sb.AppendLine($"EnableVolumetricBeam = {FormatBool(LumenPreferences.EnableVolumetricBeam.Value)}");
         return sb.ToString();
     }
 
@@ -441,5 +441,5 @@ public static class LumenPresetManager
     /// <summary>
     /// This writes lowercase, unlike bool.ToString, which gives "True". The loader accepts both.
     /// </summary>
-    private static string B(bool v) => v ? "true" : "false";
+    private static string FormatBool(bool v) => v ? "true" : "false";
 }

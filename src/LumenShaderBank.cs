@@ -72,11 +72,11 @@ public static partial class LumenShaderBank
         // There are segments + 1 ring positions because the first and last coincide, giving the
         // seam distinct u = 0 and u = 1 vertices. For example, 16 segments gives 34 vertices and
         // 96 indices. Segments must be at least 1, since with 0 the value t is NaN.
-        int vertices = (segments + 1) * 2;
+        int vertexCount = (segments + 1) * 2;
 
-        Vector3[] verticesData = new Vector3[vertices];
-        Vector3[] normalsData = new Vector3[vertices];
-        Vector2[] uvData = new Vector2[vertices];
+        Vector3[] verticesData = new Vector3[vertexCount];
+        Vector3[] normalsData = new Vector3[vertexCount];
+        Vector2[] uvData = new Vector2[vertexCount];
         int[] trianglesData = new int[segments * 6];
 
         for (int i = 0; i <= segments; i++)
