@@ -424,7 +424,7 @@ namespace QuestLumen
                 // 1.3 m gives a drop of 0.75 and a scale of 1.19.
                 float drop = UnityEngine.Mathf.Max(0f, (hit.distance - 0.55f));
                 float softScale = UnityEngine.Mathf.Lerp(1.0f, 1.38f, UnityEngine.Mathf.Clamp01(drop / 1.5f));
-                float safeDiameter = baseDiameter * softScale;
+                float scaledDiameter = baseDiameter * softScale;
 
                 // The shift along flatSunShift is a quarter of the drop, held to 0.03–0.30. A drop
                 // of 0.75 shifts by 0.1875.
@@ -434,7 +434,7 @@ namespace QuestLumen
                 slot.Trans.position = hit.point + (hit.normal * 0.014f) + flatOffset;
                 slot.Trans.rotation = Quaternion.FromToRotation(Vector3.up, hit.normal);
                 // Depth is 12% longer than width, giving an oval.
-                slot.Trans.localScale = new Vector3(safeDiameter, 1f, safeDiameter * 1.12f);
+                slot.Trans.localScale = new Vector3(scaledDiameter, 1f, scaledDiameter * 1.12f);
                 if (!slot.Go.activeSelf) slot.Go.SetActive(true);
             }
             else

@@ -88,9 +88,8 @@ namespace QuestLumen
             if (_origReflectionIntensity < 0f) _origReflectionIntensity = RenderSettings.reflectionIntensity;
             RenderSettings.reflectionIntensity = _origReflectionIntensity * boost;
 
-            foreach (var entry in _sceneProbes.Values)
+            foreach (var (probe, origIntensity) in _sceneProbes.Values)
             {
-                var (probe, origIntensity) = entry;
                 if (probe == null || probe.Pointer == IntPtr.Zero) continue;
                 probe.intensity = origIntensity * boost;
             }
@@ -150,9 +149,8 @@ namespace QuestLumen
         /// </summary>
         private static void ClearSceneState()
         {
-            foreach (var entry in _sceneProbes.Values)
+            foreach (var (probe, origIntensity) in _sceneProbes.Values)
             {
-                var (probe, origIntensity) = entry;
                 try { if (probe != null && probe.Pointer != IntPtr.Zero) probe.intensity = origIntensity; } catch { }
             }
             _sceneProbes.Clear();

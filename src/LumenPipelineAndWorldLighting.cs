@@ -227,12 +227,12 @@ namespace QuestLumen
                     // The direction is negated because the sun's forward vector points away from
                     // the bright sky, down into the scene.
                     sunForwardDir = -skyDir;
-                    Color stage = result[bestIdx];
-                    float maxC = Mathf.Max(0.05f, Mathf.Max(stage.r, Mathf.Max(stage.g, stage.b)));
+                    Color skyColor = result[bestIdx];
+                    float maxC = Mathf.Max(0.05f, Mathf.Max(skyColor.r, Mathf.Max(skyColor.g, skyColor.b)));
                     // The colour is normalized to its brightest channel and then blended 55%
                     // toward white. For example, (0.8, 0.6, 0.4) becomes (1, 0.75, 0.5) and then
                     // (1, 0.8625, 0.725).
-                    sunColor = Color.Lerp(Color.white, stage / maxC, 0.55f);
+                    sunColor = Color.Lerp(Color.white, skyColor / maxC, 0.55f);
                 }
             }
             catch { }
@@ -261,9 +261,9 @@ namespace QuestLumen
                 if (rb != null && rb.isKinematic == false) continue;
 
                 Bounds bounds = mr.bounds;
-                float maxDim = bounds.size.magnitude;
+                float diagonal = bounds.size.magnitude;
                 // The bounds diagonal must fall between 0.08 and 24 m.
-                if (maxDim < 0.08f || maxDim > 24f) continue;
+                if (diagonal < 0.08f || diagonal > 24f) continue;
                 if (!TryExtractEmissiveColor(mr, out Color finalColor, out float weight)) continue;
 
                 Vector3 anchorPos = bounds.center;

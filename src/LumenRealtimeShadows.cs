@@ -828,8 +828,7 @@ public static partial class LumenRealtimeShadows
         var mesh = mf != null ? mf.sharedMesh : null;
         if (mesh == null || mesh.Pointer == IntPtr.Zero)
             return false;
-        var wb = src.bounds;
-        var ext = wb.extents;
+        var ext = src.bounds.extents;
         float minAxis = Mathf.Min(ext.x, Mathf.Min(ext.y, ext.z));
         float maxAxis = Mathf.Max(ext.x, Mathf.Max(ext.y, ext.z));
         // Skips near-flat parts (smallest half-extent under 1.2 mm) and very large ones (over 7
