@@ -435,16 +435,16 @@ namespace QuestLumen
 
         private static GameObject AddBox(Transform parent, string name, Vector3 localPos, Vector3 localScale, Material mat)
         {
-            GameObject bo = new GameObject("QL_LCK_" + name);
-            bo.transform.SetParent(parent, false);
-            bo.transform.localPosition = localPos;
-            bo.transform.localRotation = Quaternion.identity;
-            bo.transform.localScale = localScale;
+            GameObject boxGo = new GameObject("QL_LCK_" + name);
+            boxGo.transform.SetParent(parent, false);
+            boxGo.transform.localPosition = localPos;
+            boxGo.transform.localRotation = Quaternion.identity;
+            boxGo.transform.localScale = localScale;
 
-            MeshFilter mf = bo.AddComponent<MeshFilter>();
+            MeshFilter mf = boxGo.AddComponent<MeshFilter>();
             mf.sharedMesh = LumenShaderBank.SharedCubeMesh;
 
-            MeshRenderer mr = bo.AddComponent<MeshRenderer>();
+            MeshRenderer mr = boxGo.AddComponent<MeshRenderer>();
             mr.sharedMaterial = mat;
             mr.shadowCastingMode = ShadowCastingMode.Off;
             mr.receiveShadows = false;
@@ -453,7 +453,7 @@ namespace QuestLumen
             // Every visual renderer is registered so lens renders can hide the whole deck.
             _tabletVisualRenderers.Add(mr);
 
-            return bo;
+            return boxGo;
         }
 
         private static void AddGrabTriggerZone(Transform parent, string name, Vector3 localCenter, Vector3 localSize)
@@ -1012,11 +1012,11 @@ namespace QuestLumen
             }
             else
             {
-                float halfLifeSeconds = Mathf.Lerp(26f, 2.2f, smoothing / 10f);
+                float followRate = Mathf.Lerp(26f, 2.2f, smoothing / 10f);
                 // Exponential blend that gives the same settling over time at any frame rate. At
                 // smoothing 10 the rate is 2.2, so a 72 Hz frame of 0.0139 s moves about 3% of the
                 // way. At smoothing 1 the rate is 23.6, about 28%.
-                float blendFactor = 1f - Mathf.Exp(-dt * halfLifeSeconds);
+                float blendFactor = 1f - Mathf.Exp(-dt * followRate);
                 _smoothedLensPos = Vector3.Lerp(_smoothedLensPos, targetPos, blendFactor);
                 _smoothedLensRot = Quaternion.Slerp(_smoothedLensRot, targetRot, blendFactor);
             }
@@ -1058,12 +1058,12 @@ namespace QuestLumen
         {
             // Counted before any early return, so the count includes skipped frames.
             _framesSinceLastCapture++;
-            Camera spawnerCam = Camera.main;
+            Camera mainCam = Camera.main;
             // Il2Cpp wrappers can outlive their native object, so a non-null reference is also
             // checked for a live pointer.
-            if (spawnerCam == null || spawnerCam.Pointer == IntPtr.Zero) return;
+            if (mainCam == null || mainCam.Pointer == IntPtr.Zero) return;
 
-            int dynamicCullingMask = spawnerCam.cullingMask & ~LumenPipelineAndWorldLighting.LumenExclusionMask;
+            int dynamicCullingMask = mainCam.cullingMask & ~LumenPipelineAndWorldLighting.LumenExclusionMask;
 
             // The Observer layer is hidden only in unflipped first person, where the lens sits at
             // the player's head.
@@ -1075,8 +1075,8 @@ namespace QuestLumen
             }
 
             _lensCam.cullingMask = dynamicCullingMask;
-            _lensCam.backgroundColor = spawnerCam.backgroundColor;
-            _lensCam.clearFlags = spawnerCam.clearFlags;
+            _lensCam.backgroundColor = mainCam.backgroundColor;
+            _lensCam.clearFlags = mainCam.clearFlags;
 
             // The photo path runs only when not recording. It returns early, so that frame gets no
             // separate preview render; the preview instead receives a copy of the photo.

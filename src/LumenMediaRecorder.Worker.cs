@@ -188,7 +188,7 @@ public static partial class LumenMediaRecorder
             _weStartedMic = !alreadyRecording;
             _micChannels = Math.Max(1, _micClip.channels);
             _micTotalSamples = _micClip.samples;
-            _micReadBuf = new Il2CppStructArray<float>(MicChunkFloats * _micChannels);
+            _micReadBuf = new Il2CppStructArray<float>(MicChunkFrames * _micChannels);
             // Two seconds of mono.
             _micRing = new float[_sampleRate * 2];
             Volatile.Write(ref _micWriteIdx, 0);

@@ -51,7 +51,7 @@ public static partial class LumenMediaRecorder
     // Fully threaded MediaCodec I/O pipeline
     private static readonly Queue<(AsyncGPUReadbackRequest req, long ptsUs)> _pendingReadbacks = new();
     private static readonly ConcurrentStack<byte[]> _freeFramePool = new();
-    private static readonly ConcurrentQueue<(byte[] rgba, int size, long ptsUs)> _workerVideoQueue = new();
+    private static readonly ConcurrentQueue<(byte[] nv12, int size, long ptsUs)> _workerVideoQueue = new();
     private static readonly AutoResetEvent _workerWakeEvent = new(false);
     private static Thread? _encodeThread;
     private static volatile bool _workerFinishRequested;
@@ -107,7 +107,7 @@ public static partial class LumenMediaRecorder
     private static long _stopRequestedPtsUs;
     private static bool _hasGameAudioTap;
 
-    private const int MicChunkFloats = 4096;
+    private const int MicChunkFrames = 4096;
 
     public static void InitializePaths()
     {
@@ -368,14 +368,14 @@ public static partial class LumenMediaRecorder
         {
             try
             {
-                FeedVideoInputBytes(item.rgba, item.size, item.ptsUs, 0);
+                FeedVideoInputBytes(item.nv12, item.size, item.ptsUs, 0);
                 DrainCodecOutput(_vCodec, isVideo: true, flushAll: false);
             }
             finally
             {
                 // The buffer goes back to the pool even when feeding throws. Otherwise the pool
                 // would shrink and SubmitVideoFrame would stop accepting frames.
-                _freeFramePool.Push(item.rgba);
+                _freeFramePool.Push(item.nv12);
             }
         }
         DrainCodecOutput(_vCodec, isVideo: true, flushAll: false);
@@ -385,19 +385,19 @@ public static partial class LumenMediaRecorder
     {
         // End of stream waits up to 50 ms for an input buffer, and frames wait 8 ms. If none is
         // free, the frame is dropped.
-        long buf = MediaNdk.AMediaCodec_dequeueInputBuffer(_vCodec, flags == FLAG_END_OF_STREAM ? 50000 : 8000);
-        if (buf < 0) return;
+        long idx = MediaNdk.AMediaCodec_dequeueInputBuffer(_vCodec, flags == FLAG_END_OF_STREAM ? 50000 : 8000);
+        if (idx < 0) return;
 
         int copied = 0;
         if (byteSize > 0 && srcBytes != null)
         {
-            nint dst = MediaNdk.AMediaCodec_getInputBuffer(_vCodec, (nuint)buf, out nuint outSize);
+            nint dst = MediaNdk.AMediaCodec_getInputBuffer(_vCodec, (nuint)idx, out nuint outSize);
             long capacity = (long)outSize;
             if (dst == IntPtr.Zero || capacity <= 0)
             {
                 // An unusable input buffer is queued empty so the codec gets its index back. That
                 // frame is lost.
-                MediaNdk.AMediaCodec_queueInputBuffer(_vCodec, (nuint)buf, 0, 0, (ulong)Math.Max(0, ptsUs), 0);
+                MediaNdk.AMediaCodec_queueInputBuffer(_vCodec, (nuint)idx, 0, 0, (ulong)Math.Max(0, ptsUs), 0);
                 return;
             }
             // Input larger than the codec buffer is truncated to its capacity.
@@ -406,7 +406,7 @@ public static partial class LumenMediaRecorder
             _encodedFrames++;
         }
 
-        MediaNdk.AMediaCodec_queueInputBuffer(_vCodec, (nuint)buf, 0, (nuint)copied, (ulong)Math.Max(0, ptsUs), flags);
+        MediaNdk.AMediaCodec_queueInputBuffer(_vCodec, (nuint)idx, 0, (nuint)copied, (ulong)Math.Max(0, ptsUs), flags);
     }
 
     private static void WriteMuxSample(bool isVideo, nint buf, BufferInfo info)
@@ -481,7 +481,7 @@ public static partial class LumenMediaRecorder
             int ringLen = _micRing.Length;
             while (avail > 0)
             {
-                int readNow = Math.Min(avail, MicChunkFloats);
+                int readNow = Math.Min(avail, MicChunkFrames);
                 _micClip.GetData(_micReadBuf, _micLastPos);
 
                 long wIdx = Volatile.Read(ref _micWriteIdx);
