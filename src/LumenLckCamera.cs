@@ -634,7 +634,7 @@ namespace QuestLumen
                 _btnAspect.Label.text = IsPortrait ? "9:16" : "16:9";
             }
 
-            // 5. Prominent Record Button — synchronize with REAL recording state machine
+            // 5. Record button, from the recorder's state
             bool isRec = LumenMediaRecorder.IsRecording;
             if (_btnRecord != null)
             {
